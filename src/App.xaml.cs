@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace Futonizer
+{
+    public partial class App : Application
+    {
+    }
+}
