@@ -341,8 +341,7 @@ namespace Futonizer.Views
                 double avgSpeed = totalSec > 0 ? totalDataMB / totalSec : 0;
                 AppendLog($"Total data written: {totalDataMB / 1024.0:F2} GB in {totalSec:F1}s (avg {avgSpeed:F1} MB/s combined).");
                 StatusText.Text = $"Done: {successCount}/{_files.Count} succeeded.";
-                string nTitle = "Futonizer";
-                NotificationService.ShowToast(nTitle, $"Done: {successCount}/{_files.Count} file{(_files.Count == 1 ? "" : "s")} succeeded.");
+                NotificationService.ShowToast("Futonizer", $"Done: {successCount}/{_files.Count} file{(_files.Count == 1 ? "" : "s")} succeeded.");
                 // Set only after the whole batch has run. A cancelled batch or an error leaves it
                 // false.
                 ShouldClearQueue = true;
