@@ -92,7 +92,7 @@ namespace Futonizer.Views
             _ = StartProcessingAsync();
         }
 
-        private void Window_Closing(object sender, System.ComponentModel.CancelEventArgs e)
+        private void Window_Closing(object sender, CancelEventArgs e)
         {
             // Closing only requests cancellation. The batch still winds down through the finally
             // block, and MainWindow checks ProcessingCompleted to know when that has happened.
